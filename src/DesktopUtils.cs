@@ -404,7 +404,7 @@ namespace UIRobotCore
                     // A window-role parent is the frame of the current window, so climbing stops
                     // here. If the role cannot be read, the exception is only logged and the walk
                     // goes on.
-                    if (pNext.RoleIndex == AccRoles.ROLE_SYSTEM_WINDOW)
+                    if (pNext.RoleIndex == (int)AccRoles.ROLE_SYSTEM_WINDOW)
                     {
                         break;
                     }
@@ -1460,11 +1460,11 @@ namespace UIRobotCore
                 {
                     JArray ja = new JArray();
                     SystemAccessibleObject root = new SystemAccessibleObject(pAcc, (int)vChild);
-                    if (root.RoleIndex != AccRoles.ROLE_SYSTEM_COMBOBOX && root.RoleIndex != AccRoles.ROLE_SYSTEM_LIST)
+                    if (root.RoleIndex != (int)AccRoles.ROLE_SYSTEM_COMBOBOX && root.RoleIndex != (int)AccRoles.ROLE_SYSTEM_LIST)
                     {
                         root = root.Parent;
                     }
-                    if (root != null && (root.RoleIndex == AccRoles.ROLE_SYSTEM_COMBOBOX || root.RoleIndex == AccRoles.ROLE_SYSTEM_LIST))
+                    if (root != null && (root.RoleIndex == (int)AccRoles.ROLE_SYSTEM_COMBOBOX || root.RoleIndex == (int)AccRoles.ROLE_SYSTEM_LIST))
                     {
                         // The default action, typically opening a combo box, is performed first so
                         // its items are present in the tree before the walk.
@@ -1475,7 +1475,7 @@ namespace UIRobotCore
                         {
                             foreach (var acc in q.Dequeue().Children)
                             {
-                                if (acc.RoleIndex == AccRoles.ROLE_SYSTEM_LISTITEM)
+                                if (acc.RoleIndex == (int)AccRoles.ROLE_SYSTEM_LISTITEM)
                                 {
                                     ja.Add(acc.Name);
                                 }
