@@ -100,6 +100,7 @@ namespace SampleApp
                 Location = new Point(290, 10),
                 Size = new Size(340, 130),
                 AllowUserToAddRows = false,
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 ReadOnly = true
             };
             gridFruits.Columns.Add("Id", "Id");
