@@ -1282,7 +1282,7 @@ namespace UIRobotCore
                         for (int i = 0; i != targetItems.Count; ++i) {
                             object objValuePattern = null;
                             if (posIndex.Contains(i) && targetItems[i].TryGetCurrentPattern(SelectionItemPattern.Pattern, out objValuePattern)) {
-                                (objValuePattern as SelectionItemPattern).Select();
+                                if (isSelected) (objValuePattern as SelectionItemPattern).AddToSelection(); else (objValuePattern as SelectionItemPattern).Select();
                                 isSelected = true;
                             }
                         }
@@ -1297,7 +1297,7 @@ namespace UIRobotCore
                             if (names.Contains(targetItems[i].Current.Name)) {
                                 object objValuePattern = null;
                                 if (targetItems[i].TryGetCurrentPattern(SelectionItemPattern.Pattern, out objValuePattern)) {
-                                    (objValuePattern as SelectionItemPattern).Select();
+                                    if (isSelected) (objValuePattern as SelectionItemPattern).AddToSelection(); else (objValuePattern as SelectionItemPattern).Select();
                                 }
                                 // In text mode a name match counts as selected even when the item
                                 // has no SelectionItem pattern.

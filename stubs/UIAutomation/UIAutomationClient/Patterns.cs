@@ -127,6 +127,24 @@ namespace System.Windows.Automation
             });
         }
 
+        /// <summary>
+        /// Adds the item to the selection of a multi-select list box.
+        /// </summary>
+        public void AddToSelection()
+        {
+            Control control = Element.Control;
+            int index = Element.Index;
+            Element.Run(() =>
+            {
+                ListBox list = control as ListBox;
+                if (list == null || list.SelectionMode == SelectionMode.One)
+                {
+                    throw new InvalidOperationException();
+                }
+                list.SetSelected(index, true);
+            });
+        }
+
         public void RemoveFromSelection()
         {
             Control control = Element.Control;
