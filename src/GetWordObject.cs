@@ -38,8 +38,9 @@ namespace UIRobotCore
         }
 
         /// <summary>
-        /// Adds the lines of the window's text, each taking its share of the window's height,
-        /// then does the same for its visible child windows.
+        /// Adds the lines of the window's text, each taking its share of the height where the
+        /// window shows it: a child window in its client area, a top-level window in its caption
+        /// (above the client area). Then does the same for its visible child windows.
         /// </summary>
         private void CollectPieces(IntPtr hWnd, Rect area, List<StringWithLocation> pieces)
         {
@@ -57,13 +58,24 @@ namespace UIRobotCore
 
             StringBuilder sb = new StringBuilder(4096);
             User32.GetWindowText(hWnd, sb, sb.Capacity);
-            if (sb.Length > 0)
+            User32.RECT rcClient = new User32.RECT();
+            User32.GetClientRect(hWnd, ref rcClient);
+            User32.POINT origin = new User32.POINT();
+            User32.ScreenToClient(hWnd, ref origin);
+            Rect rcText = new Rect(-origin.x, -origin.y, rcClient.Width, rcClient.Height);
+            if (User32.GetAncestor(hWnd, GA.GA_ROOT) == hWnd)
+            {
+                rcText = new Rect(rcWnd.Left, rcWnd.Top, rcWnd.Width, Math.Max(0, -origin.y - rcWnd.Top));
+            }
+            if (sb.Length > 0 && rcText.Height > 0)
             {
                 string[] lines = sb.ToString().Split(new String[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-                double lineHeight = rcWnd.Height / lines.Length;
+                double lineHeight = rcText.Height / lines.Length;
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    Rect loc = new Rect(rcWnd.Left, rcWnd.Top + i * lineHeight, rcWnd.Width, lineHeight);
+                    // The line is taken as drawn from the left edge in the default font.
+                    double width = Math.Min(rcText.Width, System.Windows.Forms.TextRenderer.MeasureText(lines[i], System.Drawing.SystemFonts.DefaultFont).Width);
+                    Rect loc = new Rect(rcText.Left, rcText.Top + i * lineHeight, width, lineHeight);
                     if (lines[i].Length > 0 && loc.IntersectsWith(area))
                     {
                         pieces.Add(new StringWithLocation { str = lines[i], loc = loc });

@@ -22,6 +22,7 @@ namespace Win32Stub
         private const int ROLE_SYSTEM_WINDOW = 0x09;
         private const int ROLE_SYSTEM_CLIENT = 0x0A;
         private const int ROLE_SYSTEM_GROUPING = 0x14;
+        private const int ROLE_SYSTEM_TABLE = 0x18;
         private const int ROLE_SYSTEM_LIST = 0x21;
         private const int ROLE_SYSTEM_LISTITEM = 0x22;
         private const int ROLE_SYSTEM_STATICTEXT = 0x29;
@@ -305,6 +306,7 @@ namespace Win32Stub
                 : c is Label ? ROLE_SYSTEM_STATICTEXT
                 : c is GroupBox ? ROLE_SYSTEM_GROUPING
                 : c is ProgressBar ? ROLE_SYSTEM_PROGRESSBAR
+                : c is DataGridView ? ROLE_SYSTEM_TABLE
                 : ROLE_SYSTEM_CLIENT;
         }
 

@@ -71,6 +71,7 @@ namespace Win32Stub
                 Register("GetDlgCtrlID", a => (IntPtr)Windows.GetDlgCtrlID(a.Ptr(0)));
                 Register("GetWindowLongPtr", a => Windows.GetWindowLongPtr(a.Ptr(0), a.Int(1)));
                 Register("GetWindowRect", a => Bool(a.SetRect(1, Windows.GetWindowRect(a.Ptr(0)))));
+                Register("GetClientRect", a => Bool(a.SetRect(1, Windows.GetClientRect(a.Ptr(0)))));
                 Register("ScreenToClient", a => Bool(a.SetPoint(1, Windows.ScreenToClient(a.Ptr(0), a.GetPoint(1)))));
                 Register("SetWindowPos", a => Bool(Windows.SetWindowPos(a.Ptr(0), a.Ptr(1), a.Int(2), a.Int(3), a.Int(4), a.Int(5), a.Int(6))));
                 Register("GetForegroundWindow", a => Windows.GetForegroundWindow());

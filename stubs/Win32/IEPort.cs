@@ -96,7 +96,7 @@ namespace Win32Stub
         /// <summary>
         /// Selects the items of the object's list box or combo box (an item's object is its list's)
         /// that items names: one item or a JSON array of them, by text (iMode 0), index (1) or
-        /// value (2). A list box that selects many gets exactly those.
+        /// value (2). A list box that selects many gets exactly those; naming none changes nothing.
         /// </summary>
         private static int AAElementSelectItemsStub(IntPtr hWnd, IAccessible pAcc, object vChild, string items, int iMode)
         {
@@ -113,7 +113,7 @@ namespace Win32Stub
                     .Where(i => wanted.Contains(iMode == 1 ? i.ToString() : iMode == 2 ? Accessible.ItemValue(list, i) : Accessible.ItemText(list, i)))
                     .ToList();
                 ListBox listBox = list as ListBox;
-                if (listBox != null && listBox.SelectionMode != SelectionMode.One && listBox.SelectionMode != SelectionMode.None)
+                if (indexes.Count > 0 && listBox != null && listBox.SelectionMode != SelectionMode.One && listBox.SelectionMode != SelectionMode.None)
                 {
                     listBox.ClearSelected();
                     indexes.ForEach(i => listBox.SetSelected(i, true));

@@ -366,6 +366,15 @@ namespace Win32Stub
             return OnUI(c, () => c.Parent == null ? c.Bounds : c.Parent.RectangleToScreen(c.Bounds));
         }
 
+        /// <summary>
+        /// The client area, at 0,0.
+        /// </summary>
+        internal static Rectangle? GetClientRect(IntPtr hWnd)
+        {
+            Control c = ControlOf(hWnd);
+            return c == null ? (Rectangle?)null : OnUI(c, () => c.ClientRectangle);
+        }
+
         internal static Point? ScreenToClient(IntPtr hWnd, Point point)
         {
             Control c = ControlOf(hWnd);

@@ -19,7 +19,7 @@ typedef intptr_t (*implementation)(const intptr_t *args);
 #define EXPORTS(X) \
     X(GetDesktopWindow) X(FindWindowEx) X(GetWindow) X(GetParent) X(GetAncestor) X(IsChild) \
     X(IsWindow) X(IsWindowVisible) X(IsIconic) X(IsZoomed) X(ShowWindow) X(GetWindowText) \
-    X(GetClassName) X(GetDlgCtrlID) X(GetWindowLongPtr) X(GetWindowRect) X(ScreenToClient) \
+    X(GetClassName) X(GetDlgCtrlID) X(GetWindowLongPtr) X(GetWindowRect) X(GetClientRect) X(ScreenToClient) \
     X(SetWindowPos) X(GetForegroundWindow) X(SetActiveWindow) X(WindowFromPhysicalPoint) \
     X(GetWindowThreadProcessId) X(GetGUIThreadInfo) X(SendMessageTimeout) X(PostMessage) \
     X(AttachThreadInput) X(SendInput) X(mouse_event) X(GetKeyboardState) X(SetKeyboardState) \
