@@ -1609,6 +1609,7 @@ namespace UIRobotCore
                 _uiaElement.Current.BoundingRectangle.Top,
                 _uiaElement.Current.BoundingRectangle.Width,
                 _uiaElement.Current.BoundingRectangle.Height);
+            if (_accObject != null) rect = _accLocation;
 
             System.Drawing.Point ptRect = new System.Drawing.Point((int)(rect.Left + iLeft),(int)(rect.Top + iTop));
             User32.RECT windRect = new User32.RECT();

@@ -174,6 +174,11 @@ namespace UIRobotCore.Tests
             }
         }
 
+        private static Color[] Pixels(Bitmap bmp)
+        {
+            return Enumerable.Range(0, bmp.Width * bmp.Height).Select(i => bmp.GetPixel(i % bmp.Width, i / bmp.Width)).ToArray();
+        }
+
         [Fact]
         public void TakesScreenshotsOfTheElement()
         {
@@ -181,16 +186,19 @@ namespace UIRobotCore.Tests
             string dir = Path.Combine(Path.GetTempPath(), "uirobot-shots");
             ok.UiElementScreenShot(Path.Combine(dir, "ok.png"));
             ok.Shot(2, 3, 40, 20, Path.Combine(dir, "part.png"));
+            _app.Find(ButtonOKAA).Shot(2, 3, 40, 20, Path.Combine(dir, "partAA.png"));
 
             JObject r = Rect(ok, "screen");
             using (Bitmap shot = new Bitmap(Path.Combine(dir, "ok.png")))
             using (Bitmap part = new Bitmap(Path.Combine(dir, "part.png")))
+            using (Bitmap partAA = new Bitmap(Path.Combine(dir, "partAA.png")))
             {
                 Assert.Equal(new Size((int)r["width"], (int)r["height"]), shot.Size);
                 Assert.Equal(new Size(40, 20), part.Size);
                 // The button's caption and border show, so the picture holds more than one colour.
                 Assert.True(Enumerable.Range(0, shot.Width).Select(x => shot.GetPixel(x, shot.Height / 2)).Distinct().Count() > 1);
                 Assert.Equal(shot.GetPixel(13, 7), part.GetPixel(10, 5));
+                Assert.Equal(Pixels(part), Pixels(partAA));
             }
         }
 

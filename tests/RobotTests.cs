@@ -35,6 +35,7 @@ namespace UIRobotCore.Tests
         {
             int handle = _app.Handle("textName");
             Assert.Equal(handle, _app.Find(TextName).GetValidHandle());
+            Assert.NotNull(_app.Robot.FindElement(SampleAppFixture.Selector(TextName), 500));
             Assert.Equal(handle, _app.Robot.UiElementFromHandle(handle).GetValidHandle());
 
             IUIRobotElement[] all = _app.Robot.UiElementFindAll("[" + SampleAppFixture.Selector(TextName) + "," + SampleAppFixture.Selector("{\"cid\":50000,\"aid\":\"buttonOK\"}") + "]");
