@@ -144,10 +144,12 @@ namespace SampleApp
                 Size = new Size(80, 20)
             };
 
+            Browser.BrowserView browserPage = new Browser.BrowserView { Name = "browserPage", Location = new Point(290, 360), Size = new Size(340, 112) };
+
             Controls.AddRange(new Control[]
             {
                 labelName, textName, textNotes, buttonOK, labelStatus, buttonBusy, checkAgree, listFruits,
-                comboColor, gridFruits, buttonNext, panelDrag, labelDrag, numericWheel
+                comboColor, gridFruits, buttonNext, panelDrag, labelDrag, numericWheel, browserPage
             });
         }
 
