@@ -18,18 +18,14 @@ namespace UIRobotCore
     abstract class PluginModule
     {
         public string[] KeyClasses { get; private set; }
-        public string[] MixedModeClasses { get; private set; }
         public string ProcessFilter { get; private set; }
         public string SelectorField { get; private set; }
-        public string ModuleFileName { get; private set; }
 
         protected PluginModule(string[] keyClasses, string[] mixedModeClasses, string processFilter, string selectorField, string moduleFileName)
         {
             KeyClasses = keyClasses;
-            MixedModeClasses = mixedModeClasses;
             ProcessFilter = processFilter;
             SelectorField = selectorField;
-            ModuleFileName = moduleFileName;
         }
 
         /// <summary>
