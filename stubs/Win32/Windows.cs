@@ -1,7 +1,7 @@
 // Stand-in for the window functions of Windows' user32.dll under Mono on Linux: the desktop window
 // holds the top-level WinForms forms of this process in z-order, each holds its child controls in
 // z-order (Controls[0] on top); a window's handle is its control's Handle. Controls are read and
-// changed on their UI thread.
+// changed on their UI thread; what Windows keeps in its window records is read here while it is busy.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -50,6 +50,21 @@ namespace Win32Stub
             return c.InvokeRequired ? (T)c.Invoke(f) : f();
         }
 
+        /// <summary>
+        /// What Windows answers from its own window records without the window's thread (class,
+        /// text, styles, placement, parent, children): read on the UI thread when it answers at
+        /// once, else here, so that a window whose thread is busy is still found as on Windows.
+        /// </summary>
+        internal static T Read<T>(Control c, Func<T> f)
+        {
+            if (!c.InvokeRequired)
+            {
+                return f();
+            }
+            IAsyncResult r = c.BeginInvoke(f);
+            return r.AsyncWaitHandle.WaitOne(MinimumWait) ? (T)c.EndInvoke(r) : f();
+        }
+
         internal static Control ControlOf(IntPtr hWnd)
         {
             if (hWnd == IntPtr.Zero || hWnd == DesktopHandle)
@@ -92,7 +107,7 @@ namespace Win32Stub
 
         internal static List<Control> Children(Control c)
         {
-            return OnUI(c, () => c.Controls.Cast<Control>().Where(x => x.IsHandleCreated).ToList());
+            return Read(c, () => c.Controls.Cast<Control>().Where(x => x.IsHandleCreated).ToList());
         }
 
         private static List<Control> ChildrenOf(IntPtr hWnd)
@@ -199,7 +214,7 @@ namespace Win32Stub
             {
                 return IntPtr.Zero;
             }
-            return OnUI(c, () =>
+            return Read(c, () =>
             {
                 if (c.Parent != null)
                 {
@@ -253,7 +268,7 @@ namespace Win32Stub
         internal static bool IsWindowVisible(IntPtr hWnd)
         {
             Control c = ControlOf(hWnd);
-            return hWnd == DesktopHandle || (c != null && OnUI(c, () => c.Visible));
+            return hWnd == DesktopHandle || (c != null && Read(c, () => c.Visible));
         }
 
         internal static bool IsIconic(IntPtr hWnd)
@@ -306,7 +321,7 @@ namespace Win32Stub
         internal static string GetWindowText(IntPtr hWnd)
         {
             Control c = ControlOf(hWnd);
-            return c == null ? "" : OnUI(c, () => c is ListBox ? "" : c.Text);
+            return c == null ? "" : Read(c, () => c is ListBox ? "" : c.Text);
         }
 
         /// <summary>
@@ -319,7 +334,7 @@ namespace Win32Stub
             {
                 return "#32769";
             }
-            return c == null ? "" : OnUI(c, () => CreateParamsOf(c).ClassName);
+            return c == null ? "" : Read(c, () => CreateParamsOf(c).ClassName);
         }
 
         private static CreateParams CreateParamsOf(Control c)
@@ -346,7 +361,7 @@ namespace Win32Stub
             {
                 return IntPtr.Zero;
             }
-            return OnUI(c, () => (IntPtr)(CreateParamsOf(c).ExStyle | (c is Form && ((Form)c).TopMost ? WS_EX_TOPMOST : 0)));
+            return Read(c, () => (IntPtr)(CreateParamsOf(c).ExStyle | (c is Form && ((Form)c).TopMost ? WS_EX_TOPMOST : 0)));
         }
 
         /// <summary>
@@ -363,7 +378,7 @@ namespace Win32Stub
             {
                 return null;
             }
-            return OnUI(c, () => c.Parent == null ? c.Bounds : c.Parent.RectangleToScreen(c.Bounds));
+            return Read(c, () => c.Parent == null ? c.Bounds : c.Parent.RectangleToScreen(c.Bounds));
         }
 
         /// <summary>
