@@ -78,13 +78,14 @@ namespace UIRobotCore.Tests
             string window = "{\"app\":\"?" + app.Substring(1, 2) + "*\",\"cls\":\"SWFClass?*.SampleApp.Sample*\",\"title\":\"UIRobot S?mple\"}";
             Assert.Equal(_app.Handle("textName"), _app.Robot.FindElement("{\"wnd\":[" + window + "],\"ctrl\":[" + TextName + "]}", 5000).GetValidHandle());
 
-            const string name = "C:\\temp\\new\r\n\tpanel";
-            OnForm("panelDrag", c => c.AccessibleName = name);
+            OnForm("panelDrag", c => c.AccessibleName = "C:\\temp\\new\r\n\tpanel");
             try
             {
-                IUIRobotElement panel = _app.Find("{\"cid\":50033,\"aid\":\"panelDrag\"}");
-                Assert.Contains("C:\\\\\\\\temp\\\\\\\\new\\\\r\\\\n\\\\tpanel", panel.GetSelector());
-                Assert.Equal(_app.Handle("panelDrag"), _app.Robot.FindElement(panel.GetSelector(), 5000).GetValidHandle());
+                // The name as Common.Encode stores it, in JSON.
+                const string encoded = @"""C:\\\\temp\\\\new\\r\\n\\tpanel""";
+                IUIRobotElement panel = _app.Find("{\"role\":\"ROLE_SYSTEM_CLIENT\",\"name\":" + encoded + "}");
+                Assert.Contains("\"name\":" + encoded, panel.GetSelector());
+                Assert.Equal(panel.UiElementGetRect("screen"), _app.Robot.FindElement(panel.GetSelector(), 5000).UiElementGetRect("screen"));
             }
             finally
             {
