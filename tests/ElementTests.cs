@@ -27,11 +27,6 @@ namespace UIRobotCore.Tests
             _app = app;
         }
 
-        private int Clicks()
-        {
-            return int.Parse(_app.Form.StatusText.Split(' ')[1]);
-        }
-
         private static JObject Rect(IUIRobotElement e, string relative)
         {
             return JObject.Parse(e.UiElementGetRect(relative));
@@ -53,13 +48,13 @@ namespace UIRobotCore.Tests
         [Fact]
         public void ClicksInEveryModeAndHovers()
         {
-            int before = Clicks();
+            int before = _app.Clicks();
             IUIRobotElement ok = _app.Find(ButtonOK);
             ok.MouseAction("left", "click", 10000, "{\"sSimulate\":\"simulate\"}");
             ok.MouseAction("left", "click", 10000, "{\"sSimulate\":\"message\"}");
             ok.MouseAction("left", "click", 10000, "{\"sSimulate\":\"uia\"}");
             _app.Find(ButtonOKAA).MouseAction();
-            Assert.Equal(before + 4, Clicks());
+            Assert.Equal(before + 4, _app.Clicks());
 
             ok.MouseHover(1000);
             JObject r = Rect(ok, "screen");
@@ -96,9 +91,9 @@ namespace UIRobotCore.Tests
             JObject r = Rect(notes, "screen");
             Assert.InRange((int)pos["y"], (int)r["y"] + (int)r["height"] / 2, (int)r["y"] + (int)r["height"]);
 
-            int before = Clicks();
+            int before = _app.Clicks();
             _app.Find(ButtonOK).TextClick("OK");
-            Assert.Equal(before + 1, Clicks());
+            Assert.Equal(before + 1, _app.Clicks());
         }
 
         [Fact]

@@ -10,7 +10,6 @@ namespace UIRobotCore.Tests
     [Collection("Desktop")]
     public class PluginTests
     {
-        private const string Browser = SampleAppFixture.Window + ",{\"cls\":\"Internet Explorer_Server\"}";
 
         private readonly SampleAppFixture _app;
 
@@ -21,7 +20,7 @@ namespace UIRobotCore.Tests
 
         private IUIRobotElement Find(string field, string part)
         {
-            IUIRobotElement element = _app.Robot.FindElement("{\"wnd\":[" + Browser + "],\"" + field + "\":" + part + "}", 5000);
+            IUIRobotElement element = _app.Robot.FindElement("{\"wnd\":[" + SampleAppFixture.Browser + "],\"" + field + "\":" + part + "}", 5000);
             Assert.NotNull(element);
             return element;
         }

@@ -16,18 +16,12 @@ namespace UIRobotCore.Tests
     {
         private const string TextName = "{\"cid\":50004,\"aid\":\"textName\"}";
         private const string ButtonOK = "{\"cid\":50000,\"aid\":\"buttonOK\"}";
-        private const string Browser = SampleAppFixture.Window + ",{\"cls\":\"Internet Explorer_Server\"}";
 
         private readonly SampleAppFixture _app;
 
         public RuleTests(SampleAppFixture app)
         {
             _app = app;
-        }
-
-        private int Clicks()
-        {
-            return int.Parse(_app.Form.StatusText.Split(' ')[1]);
         }
 
         private void OnForm(string name, Action<Control> action)
@@ -58,12 +52,12 @@ namespace UIRobotCore.Tests
             IUIRobotElement ok = _app.Find(ButtonOK);
             _app.Robot.MouseMove(1, 1);
             string pointer = _app.Robot.MouseGetPos();
-            int before = Clicks();
+            int before = _app.Clicks();
             foreach (string mode in new[] { "message", "MESSAGE" })
             {
                 ok.MouseAction("left", "click", 10000, "{\"sSimulate\":\"" + mode + "\"}");
             }
-            Assert.Equal(before + 2, Clicks());
+            Assert.Equal(before + 2, _app.Clicks());
             Assert.Equal(pointer, _app.Robot.MouseGetPos());
 
             Stopwatch watch = Stopwatch.StartNew();
@@ -148,9 +142,9 @@ namespace UIRobotCore.Tests
             OnForm("buttonOK", c => c.Enabled = false);
             try
             {
-                int before = Clicks();
+                int before = _app.Clicks();
                 AssertRaises("Mouse/StringElementInvalid", () => _app.Find("{\"role\":\"ROLE_SYSTEM_PUSHBUTTON\",\"name\":\"OK\"}").MouseAction());
-                Assert.Equal(before, Clicks());
+                Assert.Equal(before, _app.Clicks());
             }
             finally
             {
@@ -161,7 +155,7 @@ namespace UIRobotCore.Tests
         [Fact]
         public void PluginsClimbToTheTopAndSkipBrokenSupportFolders()
         {
-            IUIRobotElement cell = _app.Robot.FindElement("{\"wnd\":[" + Browser + "],\"html\":{\"tagName\":\"TD\",\"idx\":2}}", 5000);
+            IUIRobotElement cell = _app.Robot.FindElement("{\"wnd\":[" + SampleAppFixture.Browser + "],\"html\":{\"tagName\":\"TD\",\"idx\":2}}", 5000);
             string top = cell.UiElementGetAncestor(4);
             Assert.Contains("\"tagName\":\"HTML\"", top);
             Assert.Equal(top, cell.UiElementGetAncestor(40));
@@ -170,11 +164,11 @@ namespace UIRobotCore.Tests
             // support/off has on_off 0: none serves its field, and the view is found as itself.
             foreach (string field in new[] { "nokey", "nomodule", "off" })
             {
-                IUIRobotElement view = _app.Robot.FindElement("{\"wnd\":[" + Browser + "],\"" + field + "\":{\"tagName\":\"P\",\"id\":\"status\"}}", 5000);
+                IUIRobotElement view = _app.Robot.FindElement("{\"wnd\":[" + SampleAppFixture.Browser + "],\"" + field + "\":{\"tagName\":\"P\",\"id\":\"status\"}}", 5000);
                 Assert.Equal(_app.Handle("browserPage"), view.GetValidHandle());
                 Assert.DoesNotContain(field, view.GetSelector());
             }
-            Assert.NotNull(_app.Robot.FindElement("{\"wnd\":[" + Browser + "],\"web\":[{\"tag\":\"P\",\"id\":\"status\"}]}", 5000));
+            Assert.NotNull(_app.Robot.FindElement("{\"wnd\":[" + SampleAppFixture.Browser + "],\"web\":[{\"tag\":\"P\",\"id\":\"status\"}]}", 5000));
         }
     }
 }

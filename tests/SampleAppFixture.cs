@@ -12,6 +12,7 @@ namespace UIRobotCore.Tests
     public class SampleAppFixture : IDisposable
     {
         public const string Window = "{\"app\":\"*\",\"cls\":\"SWFClass*.SampleApp.SampleForm\",\"title\":\"UIRobot Sample\"}";
+        public const string Browser = Window + ",{\"cls\":\"Internet Explorer_Server\"}";
 
         public SampleForm Form { get; private set; }
         public IUIRobot Robot { get; private set; }
@@ -47,6 +48,14 @@ namespace UIRobotCore.Tests
         public int Handle(string name)
         {
             return (int)Form.Invoke(new Func<int>(() => (int)Form.Controls.Find(name, true)[0].Handle));
+        }
+
+        /// <summary>
+        /// The OK button's clicks, as its status label counts them.
+        /// </summary>
+        public int Clicks()
+        {
+            return int.Parse(Form.StatusText.Split(' ')[1]);
         }
 
         public void Dispose()
