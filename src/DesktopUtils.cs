@@ -477,9 +477,9 @@ namespace UIRobotCore
                                 AAElementGetIndexWapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, r, null, null, null, out index2);
                                 if (index2 == 0)
                                 {
-                                    // The same cd instance that was already added above is
-                                    // overwritten and added again, so the returned list holds two
-                                    // references to one root-relative description.
+                                    // The kept element is described once more, relative to the
+                                    // window root, after its description relative to the parent.
+                                    cd = new ControlDescription();
                                     cd.role = r;
                                     cd.autoId = ai;
                                     cd.name = n;
@@ -686,7 +686,8 @@ namespace UIRobotCore
         /// <summary>
         /// className and Name accept * and ? wildcards, anchored only at the start; for example
         /// "Edit*" matches "EditBox". A null or empty Name matches any title. The enabled popup
-        /// owned by hWnd is checked first and listed before the children.
+        /// owned by hWnd is checked first and listed before the children; GetWindow answers hWnd
+        /// itself when it owns none, and hWnd is not its own child.
         /// </summary>
         public static List<IntPtr> FindChildren(IntPtr hWnd, string className, string Name)
         {
@@ -699,7 +700,7 @@ namespace UIRobotCore
                 sname = "^" + Regex.Escape(Name).Replace("\\*", ".*").Replace("\\?", ".");
             }
             IntPtr x = User32.GetWindow(hWnd, GW_ENABLEDPOPUP);
-            if (x != IntPtr.Zero)
+            if (x != IntPtr.Zero && x != hWnd)
             {
                 // Class names and titles are read into 256-character buffers, so longer titles are
                 // compared truncated.
@@ -767,7 +768,7 @@ namespace UIRobotCore
             {
                 IntPtr h = ql.Dequeue();
                 IntPtr x = User32.GetWindow(h, GW_ENABLEDPOPUP);
-                if (x != IntPtr.Zero)
+                if (x != IntPtr.Zero && x != h)     // h itself when it owns no enabled popup
                 {
                     hl.AddRange(DesktopUtils.FindChildren(x, className, Name));
                     ql.Enqueue(x);
@@ -971,23 +972,26 @@ namespace UIRobotCore
             }
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
-                foreach (ManagementObject proc in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId))
+                using (ManagementObjectCollection procs = searcher.Get())
                 {
-                    if (proc["Name"] != null)
+                    foreach (ManagementObject proc in procs)
                     {
-                        try
+                        if (proc["Name"] != null)
                         {
-                            string fileName = proc["Name"].ToString();
-                            if (!String.IsNullOrEmpty(fileName))
+                            try
                             {
-                                // A WMI name with no dot makes LastIndexOf return -1 and Substring
-                                // throw; the inner catch then goes on to the next step.
-                                return fileName.Substring(0, fileName.LastIndexOf('.'));
+                                string fileName = proc["Name"].ToString();
+                                if (!String.IsNullOrEmpty(fileName))
+                                {
+                                    // A WMI name with no dot makes LastIndexOf return -1 and
+                                    // Substring throw; the inner catch then goes on to the next step.
+                                    return fileName.Substring(0, fileName.LastIndexOf('.'));
+                                }
                             }
-                        }
-                        catch
-                        {
+                            catch
+                            {
+                            }
                         }
                     }
                 }
@@ -1018,21 +1022,24 @@ namespace UIRobotCore
             }
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
-                foreach (ManagementObject proc in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId))
+                using (ManagementObjectCollection procs = searcher.Get())
                 {
-                    if (proc["ExecutablePath"] != null)
+                    foreach (ManagementObject proc in procs)
                     {
-                        try
+                        if (proc["ExecutablePath"] != null)
                         {
-                            string str = proc["ExecutablePath"].ToString();
-                            if (!String.IsNullOrEmpty(str))
+                            try
                             {
-                                return str;
+                                string str = proc["ExecutablePath"].ToString();
+                                if (!String.IsNullOrEmpty(str))
+                                {
+                                    return str;
+                                }
                             }
-                        }
-                        catch
-                        {
+                            catch
+                            {
+                            }
                         }
                     }
                 }
@@ -1242,8 +1249,8 @@ namespace UIRobotCore
 
         /// <summary>
         /// Returns the zero-based position of the target among matches found breadth-first under
-        /// the parent, or under the window object when pParent is null. It returns -1 when nothing
-        /// matches. If the target is never met, the result is the last match's position, not -1.
+        /// the parent, or under the window object when pParent is null. It returns -1 when the
+        /// target is not among the matches.
         /// </summary>
         private static int AAElementGetIndexLocal(IntPtr hWnd, Accessibility.IAccessible pParent, Accessibility.IAccessible pAcc, object vChild, object vRole, Dictionary<String, String> attrMap)
         {
@@ -1283,7 +1290,7 @@ namespace UIRobotCore
                     }
                 }
             }
-            if (hl.Count > 0)
+            if (hl.Count > 0 && iAcc.QuickEquals(hl.Last()))
             {
                 return hl.Count - 1;
             }

@@ -91,6 +91,8 @@ namespace UIRobotCore.Tests
             _app.Robot.MouseDrag(x + 20, y + 30, x + 120, y + 80);
             int[] drag = _app.Form.DragText.Split(' ', ',').Where(s => s.Length > 0 && char.IsDigit(s[0])).Select(int.Parse).ToArray();
             Assert.Equal(new[] { 100, 50 }, new[] { drag[2] - drag[0], drag[3] - drag[1] });
+            _app.Robot.MouseDrag(x + 20, y + 30, x + 120, y + 80, "right");
+            Assert.StartsWith("Right drag", _app.Form.DragText);
 
             JObject numeric = ScreenRect("{\"aid\":\"numericWheel\",\"cid\":50033}");
             decimal value = _app.Form.NumericValue;

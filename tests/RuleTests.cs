@@ -86,9 +86,27 @@ namespace UIRobotCore.Tests
                 OnForm("panelDrag", c => c.AccessibleName = null);
             }
 
+            // A named list anchors its items' selectors, which still lead to the item.
+            OnForm("listFruits", c => c.AccessibleName = "Fruits");
+            try
+            {
+                JArray items = JArray.Parse(_app.Find("{\"role\":\"ROLE_SYSTEM_LIST\"}").UiElementGetChildren());
+                Assert.Equal("Cherry", _app.Robot.FindElement(items[2].ToString(), 5000)?.UiElementGetValue());
+            }
+            finally
+            {
+                OnForm("listFruits", c => c.AccessibleName = null);
+            }
+
+            // A wildcard class that the window's own class matches lists its children, not itself.
+            Assert.Equal(_app.Handle("labelName"), _app.Robot.FindElement("{\"wnd\":[" + SampleAppFixture.Window + ",{\"cls\":\"SWFClass*\",\"idx\":0}]}", 5000).GetValidHandle());
+
             string absentWindow = "{\"wnd\":[{\"app\":\"*\",\"cls\":\"SWFClass*\",\"title\":\"UIRobot Sample?\"}],\"ctrl\":[" + TextName + "]}";
             string absentControl = SampleAppFixture.Selector("{\"cid\":50000,\"aid\":\"buttonMissing\"}");
-            foreach (string selector in new[] { absentWindow, absentControl, "{\"wnd\":[" })
+            // Child windows that are absent are searched for among all descendants, which ends.
+            string absentChild = "{\"wnd\":[" + SampleAppFixture.Window + ",{\"cls\":\"Missing\"}]}";
+            string absentChildOfAnyTitle = "{\"wnd\":[{\"app\":\"*\",\"cls\":\"SWFClass*.SampleApp.SampleForm\",\"title\":\"*\"},{\"cls\":\"Missing\"}]}";
+            foreach (string selector in new[] { absentWindow, absentControl, absentChild, absentChildOfAnyTitle, "{\"wnd\":[" })
             {
                 Stopwatch watch = Stopwatch.StartNew();
                 Assert.Null(_app.Robot.FindElement(selector, 1500));
@@ -102,7 +120,10 @@ namespace UIRobotCore.Tests
             _app.Form.BeginInvoke(new Action(() => Thread.Sleep(6000)));
             try
             {
+                // Raised as soon as the window fails to answer, not after the 15 s guard of a find.
+                Stopwatch watch = Stopwatch.StartNew();
                 AssertRaises("Core/Hung", () => _app.Robot.FindElement(SampleAppFixture.Selector(TextName), 5000));
+                Assert.True(watch.ElapsedMilliseconds < 10000);
             }
             finally
             {

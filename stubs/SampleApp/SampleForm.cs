@@ -119,20 +119,8 @@ namespace SampleApp
                 Size = new Size(200, 150)
             };
             labelDrag = new Label { Name = "labelDrag", Text = "", Location = new Point(290, 335), Size = new Size(340, 20) };
-            panelDrag.MouseDown += (s, e) =>
-            {
-                if (e.Button == MouseButtons.Left)
-                {
-                    dragStart = e.Location;
-                }
-            };
-            panelDrag.MouseUp += (s, e) =>
-            {
-                if (e.Button == MouseButtons.Left)
-                {
-                    labelDrag.Text = "Drag " + dragStart.X + "," + dragStart.Y + " -> " + e.X + "," + e.Y;
-                }
-            };
+            panelDrag.MouseDown += (s, e) => dragStart = e.Location;
+            panelDrag.MouseUp += (s, e) => labelDrag.Text = e.Button + " drag " + dragStart.X + "," + dragStart.Y + " -> " + e.X + "," + e.Y;
 
             numericWheel = new NumericUpDown
             {
@@ -162,8 +150,8 @@ namespace SampleApp
         }
 
         /// <summary>
-        /// Text of the label that records the last left-button drag on the panel
-        /// ("Drag x1,y1 -> x2,y2", client coordinates of the panel).
+        /// Text of the label that records the last drag on the panel and its button
+        /// ("Left drag x1,y1 -> x2,y2", client coordinates of the panel).
         /// </summary>
         public string DragText
         {

@@ -171,7 +171,7 @@ namespace Win32Stub
 
         /// <summary>
         /// GW_HWNDNEXT (2), GW_OWNER (4), GW_CHILD (5) and GW_ENABLEDPOPUP (6: the first visible,
-        /// enabled form that the form owns, zero when it owns none).
+        /// enabled form that the form owns; as on Windows, the window itself when it owns none).
         /// </summary>
         internal static IntPtr GetWindow(IntPtr hWnd, int cmd)
         {
@@ -195,11 +195,8 @@ namespace Win32Stub
                 case 5:
                     return HandleOf(ChildrenOf(hWnd).FirstOrDefault());
                 case 6:
-                    if (c != null && c.Parent == null)
-                    {
-                        return HandleOf(TopLevels().OfType<Form>().FirstOrDefault(f => OnUI(f, () => f.Owner == c && f.Visible && f.Enabled)));
-                    }
-                    break;
+                    IntPtr popup = c != null && c.Parent == null ? HandleOf(TopLevels().OfType<Form>().FirstOrDefault(f => OnUI(f, () => f.Owner == c && f.Visible && f.Enabled))) : IntPtr.Zero;
+                    return popup != IntPtr.Zero || !IsWindow(hWnd) ? popup : hWnd;
             }
             return IntPtr.Zero;
         }
