@@ -616,11 +616,11 @@ namespace UIRobotCore
             try {
                 // 1px = 0.75pt, 96 dpi = 72 pt, 1px is 0.75 pt.
                 double height = rect.Height * 0.75 / 96.0 * 72.0;
-                System.Drawing.Font fontName = new Font(System.Drawing.SystemFonts.DefaultFont.Name, (int)((float)(height) + 0.5));
-                // Any exception leaves the result at 0,0,0,0. This includes a zero-sized rect,
-                // which Bitmap rejects, and an out-of-range Substring. That zero rect is not equal
-                // to Rect.Empty.
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(new System.Drawing.Bitmap((int)rect.Width, (int)rect.Height))) {
+                // Any exception gives Rect.Empty, no match. This includes a zero-sized rect, which
+                // Bitmap rejects, a zero font size and an out-of-range Substring.
+                using (System.Drawing.Font fontName = new Font(System.Drawing.SystemFonts.DefaultFont.Name, (int)((float)(height) + 0.5)))
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap((int)rect.Width, (int)rect.Height))
+                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp)) {
                     System.Drawing.Size s1 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(0, pos), fontName, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
                     System.Drawing.Size s2 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(pos, len), fontName, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
                     System.Drawing.Size s3 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(pos + len), fontName, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
@@ -634,6 +634,7 @@ namespace UIRobotCore
                 }
             } catch (Exception e) {
                 Console.WriteLine(e);
+                return Rect.Empty;
             }
             return new Rect(x, y, w, h);
         }
@@ -788,8 +789,9 @@ namespace UIRobotCore
                 } else {
                     // On the MSAA path the window part of the selector still comes from
                     // _uiaElement; only the control chain comes from the object at the point.
-                    SystemAccessibleObject ele = SystemAccessibleObject.FromPoint((int)subRect.X + 1, (int)subRect.Y + 1);
-                    return makeUIASelector(_uiaElement, ele);
+                    using (SystemAccessibleObject ele = SystemAccessibleObject.FromPoint((int)subRect.X + 1, (int)subRect.Y + 1)) {
+                        return makeUIASelector(_uiaElement, ele);
+                    }
                 }
             }
             return "{}";
@@ -1154,17 +1156,18 @@ namespace UIRobotCore
             if (_accObject == null) {
                 AutomationElementCollection items = null;
                 // The items come from the element itself if it is a List, from the List child of a
-                // ComboBox, or from the parent List or ComboBox when the element is an item.
+                // ComboBox (or the ComboBox itself when its items are its children), or from the
+                // parent List or ComboBox when the element is an item.
                 if (_uiaElement.Current.ControlType == ControlType.List) { // List
                     items = _uiaElement.FindAll(TreeScope.Children, Condition.TrueCondition);
                 } else if (_uiaElement.Current.ControlType == ControlType.ComboBox) { // ComboBox
-                    items = _uiaElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.List)).FindAll(TreeScope.Children, Condition.TrueCondition);
+                    items = (_uiaElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.List)) ?? _uiaElement).FindAll(TreeScope.Children, Condition.TrueCondition);
                 } else {
                     AutomationElement parent = TreeWalker.ControlViewWalker.GetParent(_uiaElement);
                     if (parent.Current.ControlType == ControlType.List || parent.Current.ControlType == ControlType.ComboBox) { 
                         AutomationElement target = parent;
                         if (parent.Current.ControlType == ControlType.ComboBox) { // ComboBox
-                            target = parent.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.List));
+                            target = parent.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.List)) ?? parent;
                         }
                         items = target.FindAll(TreeScope.Children, Condition.TrueCondition);
                     }
@@ -1583,6 +1586,7 @@ namespace UIRobotCore
                 // disposed.
                 dstGraph.ReleaseHdc();
                 g2.ReleaseHdc();
+                g2.Dispose();
             }
             // The image format is chosen from the file name's extension.
             bmp.Save(Path.Combine(dir, fn), Common.GuessImageFormat(fn));
