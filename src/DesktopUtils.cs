@@ -21,7 +21,7 @@ namespace UIRobotCore
     /// </summary>
     class DesktopUtils
     {
-        private const uint GW_ENABLEDPOPUP = 6;
+        internal const uint GW_ENABLEDPOPUP = 6;
 
         /// <summary>
         /// One shared instance loads the native library once per process; it is freed only by the
