@@ -418,12 +418,12 @@ namespace UIRobotCore
                 int nIndex = 0;
                 // The first call uses calcIndex 0, which only reads the identity and skips the
                 // more costly index search, to decide whether this ancestor is worth keeping.
-                AAElementGetIdWapper(hWnd, pNext.IAccessible, pl.Last().IAccessible, pl.Last().ChildID, 0, out role, out autoId, out name, out text, out nIndex);
+                AAElementGetIdWrapper(hWnd, pNext.IAccessible, pl.Last().IAccessible, pl.Last().ChildID, 0, out role, out autoId, out name, out text, out nIndex);
                 if (!String.IsNullOrEmpty(autoId))
                 {
                     // The call is repeated with calcIndex 1 to get the index among matching
                     // siblings, because an automation id alone may still not be unique.
-                    AAElementGetIdWapper(hWnd, pNext.IAccessible, pl.Last().IAccessible, pl.Last().ChildID, 1, out role, out autoId, out name, out text, out nIndex);
+                    AAElementGetIdWrapper(hWnd, pNext.IAccessible, pl.Last().IAccessible, pl.Last().ChildID, 1, out role, out autoId, out name, out text, out nIndex);
                     ControlDescription cd = new ControlDescription();
                     cd.role = role;
                     cd.autoId = autoId;
@@ -445,7 +445,7 @@ namespace UIRobotCore
                     }
                     if (!String.IsNullOrEmpty(n2))
                     {
-                        AAElementGetIdWapper(hWnd, pNext.IAccessible, pl.Last().IAccessible, pl.Last().ChildID, 1, out role, out autoId, out name, out text, out nIndex);
+                        AAElementGetIdWrapper(hWnd, pNext.IAccessible, pl.Last().IAccessible, pl.Last().ChildID, 1, out role, out autoId, out name, out text, out nIndex);
                         // A negative index means the element could not be found again under this
                         // ancestor, so that ancestor is not used as an anchor.
                         if (nIndex >= 0)
@@ -467,14 +467,14 @@ namespace UIRobotCore
                             // This checks whether the kept element is already the first match when
                             // searched from the window root with a null parent. If it is, the rest
                             // of the chain is redundant.
-                            AAElementGetIdWapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, 1, out r, out ai, out n, out v, out idx);
+                            AAElementGetIdWrapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, 1, out r, out ai, out n, out v, out idx);
                             if (idx == 0)
                             {
                                 int index2 = -1;
                                 // Searching by role alone with no id, name or text confirms that
                                 // the element is also the first of its role. Only then is the
                                 // chain cut short and returned early.
-                                AAElementGetIndexWapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, r, null, null, null, out index2);
+                                AAElementGetIndexWrapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, r, null, null, null, out index2);
                                 if (index2 == 0)
                                 {
                                     // The kept element is described once more, relative to the
@@ -505,7 +505,7 @@ namespace UIRobotCore
                 string v;
                 string ai;
                 int idx = 0;
-                AAElementGetIdWapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, 1, out r, out ai, out n, out v, out idx);
+                AAElementGetIdWrapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, 1, out r, out ai, out n, out v, out idx);
                 // If the topmost element cannot be found from the root, the whole chain is
                 // discarded and an empty list is returned, even when entries were collected along
                 // the way.
@@ -533,7 +533,7 @@ namespace UIRobotCore
             int i = 0;
             foreach (var hWnd in hl)
             {
-                if (aaname == DesktopUtils.AAWindowNameWapper(hWnd))
+                if (aaname == DesktopUtils.AAWindowNameWrapper(hWnd))
                 {
                     i++;
                     if (i > 1)
@@ -1096,7 +1096,7 @@ namespace UIRobotCore
         /// The native result is only trusted if the returned object can answer accLocation.
         /// Otherwise Oleacc AccessibleObjectFromPoint is used, which ignores hWnd and findMode.
         /// </summary>
-        internal static int AAElementFromPointWapper(IntPtr hWnd, int x, int y, int findMode, out Accessibility.IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
+        internal static int AAElementFromPointWrapper(IntPtr hWnd, int x, int y, int findMode, out Accessibility.IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
             int ret = AA.AAElementFromPointStub(hWnd, x, y, findMode, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
             try
@@ -1300,7 +1300,7 @@ namespace UIRobotCore
         /// When the native call fails, role, name and value are read directly, and the automation
         /// id is always empty. Reads that throw leave the out values as the native call left them.
         /// </summary>
-        internal static int AAElementGetIdWapper(IntPtr hWnd, Accessibility.IAccessible pParent, Accessibility.IAccessible pAcc, object vChild, int calcIndex, out object pRole, out string pAutoId, out string pName, out string pText, out int pIndex)
+        internal static int AAElementGetIdWrapper(IntPtr hWnd, Accessibility.IAccessible pParent, Accessibility.IAccessible pAcc, object vChild, int calcIndex, out object pRole, out string pAutoId, out string pName, out string pText, out int pIndex)
         {
             int ret = AA.AAElementGetIdStub(hWnd, pParent, pAcc, vChild, calcIndex, out pRole, out pAutoId, out pName, out pText, out pIndex);
             if (ret != 0)
@@ -1349,7 +1349,7 @@ namespace UIRobotCore
         /// and text; sAutoId is ignored in the fallback. If the search throws, the native status
         /// and out values are returned as they are.
         /// </summary>
-        internal static int AAElementFindByIdWapper(IntPtr hWnd, Accessibility.IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out Accessibility.IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
+        internal static int AAElementFindByIdWrapper(IntPtr hWnd, Accessibility.IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out Accessibility.IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
             int ret = AA.AAElementFindById1Stub(hWnd, pParent, vRole, sAutoId, sName, sText, index, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
             if (ret != 0)
@@ -1432,7 +1432,7 @@ namespace UIRobotCore
         /// The fallback compares through QuickEquals and reports 1 or 0 in pBEQ. The casts require
         /// vChild values to be boxed ints, or the native status is kept.
         /// </summary>
-        internal static int AAElementAreEqualWapper(IntPtr hWnd, Accessibility.IAccessible pAcc1, object vChild1, Accessibility.IAccessible pAcc2, object vChild2, out int pBEQ)
+        internal static int AAElementAreEqualWrapper(IntPtr hWnd, Accessibility.IAccessible pAcc1, object vChild1, Accessibility.IAccessible pAcc2, object vChild2, out int pBEQ)
         {
             int ret = AA.AAElementAreEqualStub(hWnd, pAcc1, vChild1, pAcc2, vChild2, out pBEQ);
             if (ret != 0)
@@ -1458,7 +1458,7 @@ namespace UIRobotCore
         /// combo box nor a list, its parent is tried. Even when no list is found, an empty array
         /// "[]" with status 0 is returned.
         /// </summary>
-        internal static int AAElementGetAllItemsWapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, out string items)
+        internal static int AAElementGetAllItemsWrapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, out string items)
         {
             int ret = AA.AAElementGetAllItemsStub(hWnd, pAcc, vChild, out items);
             if (ret != 0)
@@ -1506,12 +1506,12 @@ namespace UIRobotCore
         /// <summary>
         /// There is no managed fallback here; the native status is returned directly.
         /// </summary>
-        internal static int AAElementSelectItemsWapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, string items, int iMode)
+        internal static int AAElementSelectItemsWrapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, string items, int iMode)
         {
             return AA.AAElementSelectItemsStub(hWnd, pAcc, vChild, items, iMode);
         }
 
-        internal static int AAElementGetText2Wapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, out string pText2)
+        internal static int AAElementGetText2Wrapper(IntPtr hWnd, Accessibility.IAccessible pAcc, object vChild, out string pText2)
         {
             return AA.AAElementGetText2Stub(hWnd, pAcc, vChild, out pText2);
         }
@@ -1519,7 +1519,7 @@ namespace UIRobotCore
         /// <summary>
         /// Falls back to AAElementGetIndexLocal, which ignores sAutoId.
         /// </summary>
-        internal static int AAElementGetIndexWapper(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, object vRole, string sAutoId, string sName, string sText, out int pIndex)
+        internal static int AAElementGetIndexWrapper(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, object vRole, string sAutoId, string sName, string sText, out int pIndex)
         {
             int ret = AA.AAElementGetIndexStub(hWnd, pParent, pAcc, vChild, vRole, sAutoId, sName, sText, out pIndex);
             if (ret != 0)
@@ -1548,7 +1548,7 @@ namespace UIRobotCore
         /// <summary>
         /// Any failure of the native call propagates, since this wrapper catches nothing.
         /// </summary>
-        internal static string AAWindowNameWapper(IntPtr hWnd)
+        internal static string AAWindowNameWrapper(IntPtr hWnd)
         {
             string name = "";
             AA.AAWindowNameStub(hWnd, out name);

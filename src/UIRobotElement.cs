@@ -340,7 +340,7 @@ namespace UIRobotCore
         /// Returns the window rect in screen coordinates. Callers subtract it to get
         /// window-relative coordinates.
         /// </summary>
-        private Rect GetWindowRectWapper(IntPtr hWnd)
+        private Rect GetWindowRectWrapper(IntPtr hWnd)
         {
             User32.RECT rc = new User32.RECT();
             User32.GetWindowRect(hWnd, ref rc);
@@ -740,7 +740,7 @@ namespace UIRobotCore
             }
             // The screen-text reader takes coordinates relative to _currentHandle's window rect,
             // not screen coordinates.
-            Rect wndRect = GetWindowRectWapper(_currentHandle);
+            Rect wndRect = GetWindowRectWrapper(_currentHandle);
             x -= (int)wndRect.X;
             y -= (int)wndRect.Y;
 
@@ -911,7 +911,7 @@ namespace UIRobotCore
                 w = (int)rect2.Width;
                 h = (int)rect2.Height;
             }
-            Rect wndRect = GetWindowRectWapper(_currentHandle);
+            Rect wndRect = GetWindowRectWrapper(_currentHandle);
             x -= (int)wndRect.X;
             y -= (int)wndRect.Y;
 
@@ -1311,7 +1311,7 @@ namespace UIRobotCore
                 
                 } else {
                     // The mode's enum value is passed on as an int.
-                    DesktopUtils.AAElementSelectItemsWapper(_currentHandle,
+                    DesktopUtils.AAElementSelectItemsWrapper(_currentHandle,
                     	_accObject.IAccessible, _accObject.ChildID, arrItem, (int) mode);
                     isSelected = true;
                 }
@@ -1352,11 +1352,11 @@ namespace UIRobotCore
                     }
                 } catch (Exception) {
                 }
-                // Otherwise the text comes from AAElementGetText2Wapper, falling back to the
+                // Otherwise the text comes from AAElementGetText2Wrapper, falling back to the
                 // accessible Name. Read failures leave "".
                 try {
                     String content;
-                    DesktopUtils.AAElementGetText2Wapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out content);
+                    DesktopUtils.AAElementGetText2Wrapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out content);
                     if (!String.IsNullOrEmpty(content)) {
                         text = content;
                     } else {
@@ -1428,7 +1428,7 @@ namespace UIRobotCore
             }
             
             if (sRelative == "root") {
-                Rect wndRect = GetWindowRectWapper(_mainWindowHandle);
+                Rect wndRect = GetWindowRectWrapper(_mainWindowHandle);
                 x -= (int)wndRect.X;
                 y -= (int)wndRect.Y;
             }

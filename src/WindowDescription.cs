@@ -31,7 +31,7 @@ namespace UIRobotCore
             User32.GetWindowText(hWnd, sb, sb.Capacity);
             title = sb.ToString();
 
-            aaname = DesktopUtils.AAWindowNameWapper(hWnd);
+            aaname = DesktopUtils.AAWindowNameWrapper(hWnd);
             try
             {
                 ctrlname = AutomationElement.FromHandle(hWnd).Current.AutomationId;
