@@ -618,18 +618,18 @@ namespace UIRobotCore
                 double height = rect.Height * 0.75 / 96.0 * 72.0;
                 // Any exception gives Rect.Empty, no match. This includes a zero-sized rect, which
                 // Bitmap rejects, a zero font size and an out-of-range Substring.
-                using (System.Drawing.Font fontName = new Font(System.Drawing.SystemFonts.DefaultFont.Name, (int)((float)(height) + 0.5)))
+                using (System.Drawing.Font font = new Font(System.Drawing.SystemFonts.DefaultFont.Name, (int)((float)(height) + 0.5)))
                 using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap((int)rect.Width, (int)rect.Height))
                 using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp)) {
-                    System.Drawing.Size s1 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(0, pos), fontName, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
-                    System.Drawing.Size s2 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(pos, len), fontName, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
-                    System.Drawing.Size s3 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(pos + len), fontName, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
+                    System.Drawing.Size s1 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(0, pos), font, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
+                    System.Drawing.Size s2 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(pos, len), font, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
+                    System.Drawing.Size s3 = System.Windows.Forms.TextRenderer.MeasureText(g, sAll.Substring(pos + len), font, new System.Drawing.Size(0, 0), System.Windows.Forms.TextFormatFlags.NoPadding);
                     double total = s1.Width + s2.Width + s3.Width;
                     // For example, widths of 30, 20 and 50 over Left=200, Width=300 give x = 200 +
                     // 300 × 30/100 = 290 and w = 300 × 20/100 = 60.
-                    x = (int)((double)rect.Left + (double)rect.Width * ((double)s1.Width / total));
+                    x = (int)(rect.Left + rect.Width * (s1.Width / total));
                     y = (int)rect.Top;
-                    w = (int)((double)rect.Width * ((double)s2.Width / total));
+                    w = (int)(rect.Width * (s2.Width / total));
                     h = (int)rect.Height;
                 }
             } catch (Exception e) {
@@ -705,12 +705,12 @@ namespace UIRobotCore
             if (_accObject == null) {
                 object objTextPattern;                
                 if (_uiaElement.TryGetCurrentPattern(TextPattern.Pattern, out objTextPattern)) {
-                    TextPattern selector = (TextPattern)objTextPattern;
+                    TextPattern textPattern = (TextPattern)objTextPattern;
                     // GetText(-1) returns the whole document with no length limit.
-                    String eleTxt = selector.DocumentRange.GetText(-1);
+                    String eleTxt = textPattern.DocumentRange.GetText(-1);
                     Range r = TextMatchPosition(eleTxt, sText, iRule, ref checkedOcc, iOccurrence);
                     if (r.pos >= 0 && checkedOcc >= iOccurrence) {
-                        TextPatternRange matchRange = selector.DocumentRange.Clone();
+                        TextPatternRange matchRange = textPattern.DocumentRange.Clone();
                         // Moves the start forward by pos characters. The end moves by
                         // pos+len-length, which is negative. For example, length 20, pos 5, len 3
                         // moves the end by -12, leaving characters 5..7.
@@ -959,13 +959,12 @@ namespace UIRobotCore
             try {
                 object valuePattern = null;
                 if (e.TryGetCurrentPattern(ValuePattern.Pattern, out valuePattern)) {
-                    ValuePattern.ValuePatternInformation spi = ((ValuePattern)valuePattern).Current;
-                    return spi.Value;
+                    return ((ValuePattern)valuePattern).Current.Value;
                 }
                 object objTextPattern = null;
                 if (e.TryGetCurrentPattern(TextPattern.Pattern, out objTextPattern)) {
-                    TextPattern textSelector = (TextPattern)e.GetCurrentPattern(TextPattern.Pattern);
-                    return textSelector.DocumentRange.GetText(-1);
+                    TextPattern textPattern = (TextPattern)e.GetCurrentPattern(TextPattern.Pattern);
+                    return textPattern.DocumentRange.GetText(-1);
                 }
                 return e.Current.Name;
             } catch (Exception exception) {
@@ -1084,12 +1083,12 @@ namespace UIRobotCore
             OptionalArgs optArgs = new OptionalArgs(option);
             if (_accObject == null)
             {
-                object objValuePattern = null;
-                if (_uiaElement.TryGetCurrentPattern(TogglePattern.Pattern, out objValuePattern)) {
-                    return ((TogglePattern)objValuePattern).Current.ToggleState == ToggleState.On;
+                object objPattern = null;
+                if (_uiaElement.TryGetCurrentPattern(TogglePattern.Pattern, out objPattern)) {
+                    return ((TogglePattern)objPattern).Current.ToggleState == ToggleState.On;
                 }
-                if (_uiaElement.TryGetCurrentPattern(SelectionItemPattern.Pattern, out objValuePattern)) {
-                    return ((SelectionItemPattern)objValuePattern).Current.IsSelected;
+                if (_uiaElement.TryGetCurrentPattern(SelectionItemPattern.Pattern, out objPattern)) {
+                    return ((SelectionItemPattern)objPattern).Current.IsSelected;
                 }
                 throw new InvalidOperationException();
            } else {
@@ -1101,32 +1100,32 @@ namespace UIRobotCore
         {
             OptionalArgs optArgs = new OptionalArgs(option);
             if (_accObject == null) {
-                object objValuePattern = null;
+                object objPattern = null;
                 // Toggles at most once and only when the state differs from bCheck. An
                 // Indeterminate box is left alone when unchecking.
-                if (_uiaElement.TryGetCurrentPattern(TogglePattern.Pattern, out objValuePattern)) {
-                    TogglePattern toggleSelector = (TogglePattern)objValuePattern;
+                if (_uiaElement.TryGetCurrentPattern(TogglePattern.Pattern, out objPattern)) {
+                    TogglePattern togglePattern = (TogglePattern)objPattern;
                     if (bCheck) {
-                        if (toggleSelector.Current.ToggleState != ToggleState.On) {
-                            toggleSelector.Toggle();
+                        if (togglePattern.Current.ToggleState != ToggleState.On) {
+                            togglePattern.Toggle();
                             return;
                         }
                     } else {
-                        if (toggleSelector.Current.ToggleState == ToggleState.On) {
-                            toggleSelector.Toggle();
+                        if (togglePattern.Current.ToggleState == ToggleState.On) {
+                            togglePattern.Toggle();
                             return;
                         }
                     }
-                } else if (_uiaElement.TryGetCurrentPattern(SelectionItemPattern.Pattern, out objValuePattern)) {
-                    SelectionItemPattern selectItemSelector =  (SelectionItemPattern)objValuePattern;
+                } else if (_uiaElement.TryGetCurrentPattern(SelectionItemPattern.Pattern, out objPattern)) {
+                    SelectionItemPattern selectionItemPattern =  (SelectionItemPattern)objPattern;
                     if (bCheck) {
-                        if (!selectItemSelector.Current.IsSelected) {
-                            selectItemSelector.Select();
+                        if (!selectionItemPattern.Current.IsSelected) {
+                            selectionItemPattern.Select();
                             return;
                         }
                     } else {
-                        if (selectItemSelector.Current.IsSelected) {
-                            selectItemSelector.RemoveFromSelection();
+                        if (selectionItemPattern.Current.IsSelected) {
+                            selectionItemPattern.RemoveFromSelection();
                             return;
                         }
                     }
@@ -1193,9 +1192,9 @@ namespace UIRobotCore
                 try {
                     JArray retObj = new JArray();
                     SystemAccessibleObject parent = _accObject;
-                    // Unless the object itself has role 0x2e or 33, its parent is taken as the
+                    // Unless the object itself is a combo box or a list, its parent is taken as the
                     // list to read.
-                    if (parent.RoleIndex != 0x2e && parent.RoleIndex != 33) {
+                    if (parent.RoleIndex != (int)AccRoles.ROLE_SYSTEM_COMBOBOX && parent.RoleIndex != (int)AccRoles.ROLE_SYSTEM_LIST) {
                         parent = _accObject.Parent;
                     }
                     if (parent != null) {
@@ -1283,9 +1282,9 @@ namespace UIRobotCore
                         // In index mode isSelected is set only when a matching item really
                         // supports SelectionItem.
                         for (int i = 0; i != targetItems.Count; ++i) {
-                            object objValuePattern = null;
-                            if (posIndex.Contains(i) && targetItems[i].TryGetCurrentPattern(SelectionItemPattern.Pattern, out objValuePattern)) {
-                                if (isSelected) (objValuePattern as SelectionItemPattern).AddToSelection(); else (objValuePattern as SelectionItemPattern).Select();
+                            object objSelItemPattern = null;
+                            if (posIndex.Contains(i) && targetItems[i].TryGetCurrentPattern(SelectionItemPattern.Pattern, out objSelItemPattern)) {
+                                if (isSelected) (objSelItemPattern as SelectionItemPattern).AddToSelection(); else (objSelItemPattern as SelectionItemPattern).Select();
                                 isSelected = true;
                             }
                         }
@@ -1298,9 +1297,9 @@ namespace UIRobotCore
                         }
                         for (int i = 0; i != targetItems.Count; ++i) {
                             if (names.Contains(targetItems[i].Current.Name)) {
-                                object objValuePattern = null;
-                                if (targetItems[i].TryGetCurrentPattern(SelectionItemPattern.Pattern, out objValuePattern)) {
-                                    if (isSelected) (objValuePattern as SelectionItemPattern).AddToSelection(); else (objValuePattern as SelectionItemPattern).Select();
+                                object objSelItemPattern = null;
+                                if (targetItems[i].TryGetCurrentPattern(SelectionItemPattern.Pattern, out objSelItemPattern)) {
+                                    if (isSelected) (objSelItemPattern as SelectionItemPattern).AddToSelection(); else (objSelItemPattern as SelectionItemPattern).Select();
                                 }
                                 // In text mode a name match counts as selected even when the item
                                 // has no SelectionItem pattern.
@@ -1344,9 +1343,9 @@ namespace UIRobotCore
                 text = GetElementText(_uiaElement);
             } else {
                 try {
-                    // For role 42, or when Value is non-empty, Value is returned as is, even when
-                    // it is empty or null for that role.
-                    if (_accObject.RoleIndex == 42 || !String.IsNullOrEmpty(_accObject.Value)) {
+                    // For a text role, or when Value is non-empty, Value is returned as is, even
+                    // when it is empty or null for that role.
+                    if (_accObject.RoleIndex == (int)AccRoles.ROLE_SYSTEM_TEXT || !String.IsNullOrEmpty(_accObject.Value)) {
                         text = _accObject.Value;
                         return text;
                     }
@@ -1467,11 +1466,9 @@ namespace UIRobotCore
                     foreach (AutomationElement child in row.FindAll(TreeScope.Children, Condition.TrueCondition)) {
                         object valuePattern = null;
                         if (child.TryGetCurrentPattern(ValuePattern.Pattern, out valuePattern)) {
-                            ValuePattern.ValuePatternInformation spi = ((ValuePattern)valuePattern).Current;
-                            rowData.Add(spi.Value);
+                            rowData.Add(((ValuePattern)valuePattern).Current.Value);
                         } else {
-                            AutomationElement.AutomationElementInformation spi = child.Current;
-                            rowData.Add(spi.Name);
+                            rowData.Add(child.Current.Name);
                         }
                     }
                     result.Add(rowData);
@@ -1498,7 +1495,7 @@ namespace UIRobotCore
                         } catch (Exception) {
                             break;
                         }
-                        if (parent == null || targetObj.Window != parent.Window || parent.RoleIndex == 9) { // role.window == 9
+                        if (parent == null || targetObj.Window != parent.Window || parent.RoleIndex == (int)AccRoles.ROLE_SYSTEM_WINDOW) {
                             break;
                         }
                         targetObj = parent;
