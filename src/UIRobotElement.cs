@@ -995,7 +995,7 @@ namespace UIRobotCore
                         // Common.Encode.
                         IntPtr childHwnd = (IntPtr)child.Current.NativeWindowHandle;
                         if (childHwnd != IntPtr.Zero) {// win
-                            WindowDescription winInfo = new WindowDescription((int)childHwnd, false);
+                            WindowDescription winInfo = new WindowDescription(childHwnd, false);
                             // Siblings with the same class and title are the candidates for "idx"
                             // and for the uniqueness check on aaname.
                             List<IntPtr> childrenlst = DesktopUtils.FindChildren(new IntPtr(_uiaElement.Current.NativeWindowHandle),

@@ -17,10 +17,6 @@ namespace UIRobotCore
         public int ctrlid;
         public int index;
 
-        public WindowDescription(int hWnd, bool isTopLevel) : this(new IntPtr(hWnd), isTopLevel)
-        {
-        }
-
         public WindowDescription(IntPtr hWnd, bool isTopLevel)
         {
             StringBuilder sb = new StringBuilder(256);
