@@ -722,16 +722,16 @@ namespace UIRobotCore
             if ((className + Name).IndexOfAny(new[] { '*', '?' }) == -1)
             {
                 string name = Name != null && Name.Length > 0 ? Name : null;
-                IntPtr eatfirst = IntPtr.Zero;
+                IntPtr childAfter = IntPtr.Zero;
                 while (true)
                 {
-                    x = User32.FindWindowEx(hWnd, eatfirst, className, name);
+                    x = User32.FindWindowEx(hWnd, childAfter, className, name);
                     if (x == IntPtr.Zero)
                         break;
                     hl.Add(x);
                     // Each hit becomes the start point of the next search, so every matching child
                     // is listed once, in z-order.
-                    eatfirst = x;
+                    childAfter = x;
                 }
             }
             else
@@ -791,16 +791,16 @@ namespace UIRobotCore
         {
             List<AutomationElement> l = new List<AutomationElement>();
 
-            List<Condition> conditions0 = new List<Condition>();
-            conditions0.Add(new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.LookupById(cid)));
+            List<Condition> conditions = new List<Condition>();
+            conditions.Add(new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.LookupById(cid)));
             if (name != null && name.Length > 0)
             {
-                conditions0.Add(new PropertyCondition(AutomationElement.NameProperty, name));
+                conditions.Add(new PropertyCondition(AutomationElement.NameProperty, name));
             }
             if (aid != null && aid.Length > 0)
             {
-                conditions0.Add(new PropertyCondition(AutomationElement.AutomationIdProperty, aid));
-                AutomationElement a = element.FindFirst(TreeScope.Children, new AndCondition(conditions0.ToArray()));
+                conditions.Add(new PropertyCondition(AutomationElement.AutomationIdProperty, aid));
+                AutomationElement a = element.FindFirst(TreeScope.Children, new AndCondition(conditions.ToArray()));
                 if (a != null)
                 {
                     l.Add(a);
@@ -808,10 +808,10 @@ namespace UIRobotCore
                 return l;
             }
             // A single condition is passed alone because AndCondition needs at least two operands.
-            Condition condition = conditions0.First();
-            if (conditions0.Count > 1)
+            Condition condition = conditions.First();
+            if (conditions.Count > 1)
             {
-                condition = new AndCondition(conditions0.ToArray());
+                condition = new AndCondition(conditions.ToArray());
             }
 
             AutomationElementCollection cl = element.FindAll(TreeScope.Children, condition);
@@ -833,26 +833,26 @@ namespace UIRobotCore
         {
             List<AutomationElement> l = new List<AutomationElement>();
 
-            List<Condition> conditions0 = new List<Condition>();
-            conditions0.Add(new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.LookupById(cid)));
+            List<Condition> conditions = new List<Condition>();
+            conditions.Add(new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.LookupById(cid)));
             if (name != null && name.Length > 0)
             {
-                conditions0.Add(new PropertyCondition(AutomationElement.NameProperty, name));
+                conditions.Add(new PropertyCondition(AutomationElement.NameProperty, name));
             }
             if (aid != null && aid.Length > 0)
             {
-                conditions0.Add(new PropertyCondition(AutomationElement.AutomationIdProperty, aid));
-                AutomationElement a = element.FindFirst(TreeScope.Descendants, new AndCondition(conditions0.ToArray()));
+                conditions.Add(new PropertyCondition(AutomationElement.AutomationIdProperty, aid));
+                AutomationElement a = element.FindFirst(TreeScope.Descendants, new AndCondition(conditions.ToArray()));
                 if (a != null)
                 {
                     l.Add(a);
                 }
                 return l;
             }
-            Condition condition = conditions0.First();
-            if (conditions0.Count > 1)
+            Condition condition = conditions.First();
+            if (conditions.Count > 1)
             {
-                condition = new AndCondition(conditions0.ToArray());
+                condition = new AndCondition(conditions.ToArray());
             }
 
             AutomationElementCollection cl = element.FindAll(TreeScope.Descendants, condition);
