@@ -435,15 +435,15 @@ namespace UIRobotCore
                 }
                 else
                 {
-                    string n2 = "";
+                    string parentName = "";
                     try
                     {
-                        n2 = pNext.Name;
+                        parentName = pNext.Name;
                     }
                     catch (Exception ex)
                     {
                     }
-                    if (!String.IsNullOrEmpty(n2))
+                    if (!String.IsNullOrEmpty(parentName))
                     {
                         AAElementGetIdWrapper(hWnd, pNext.IAccessible, pl.Last().IAccessible, pl.Last().ChildID, 1, out role, out autoId, out name, out text, out nIndex);
                         // A negative index means the element could not be found again under this
@@ -470,12 +470,12 @@ namespace UIRobotCore
                             AAElementGetIdWrapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, 1, out r, out ai, out n, out v, out idx);
                             if (idx == 0)
                             {
-                                int index2 = -1;
+                                int indexByRole = -1;
                                 // Searching by role alone with no id, name or text confirms that
                                 // the element is also the first of its role. Only then is the
                                 // chain cut short and returned early.
-                                AAElementGetIndexWrapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, r, null, null, null, out index2);
-                                if (index2 == 0)
+                                AAElementGetIndexWrapper(hWnd, null, pl.Last().IAccessible, pl.Last().ChildID, r, null, null, null, out indexByRole);
+                                if (indexByRole == 0)
                                 {
                                     // The kept element is described once more, relative to the
                                     // window root, after its description relative to the parent.
@@ -630,14 +630,14 @@ namespace UIRobotCore
             }
             if (pl.Count > 0)
             {
-                List<IntPtr> hl0 = new List<IntPtr>();
-                hl0.Add(pl.Last());
+                List<IntPtr> topLevels = new List<IntPtr>();
+                topLevels.Add(pl.Last());
                 // The walk ended somewhere other than hWndMain, so both the reached top window and
                 // hWndMain are recorded as top-level entries.
                 if (pl.Last() != hWndMain)
                 {
                     Console.WriteLine("....not main");
-                    hl0.Add(hWndMain);
+                    topLevels.Add(hWndMain);
 
                 }
                 // out-of-process app 
@@ -657,7 +657,7 @@ namespace UIRobotCore
                         {
                             do
                             {
-                                hl0.Add((IntPtr)a2.Current.NativeWindowHandle);
+                                topLevels.Add((IntPtr)a2.Current.NativeWindowHandle);
                                 if (allTopLevelWindowHandles.IndexOf((IntPtr)a2.Current.NativeWindowHandle) >= 0)
                                 {
                                     break;
@@ -671,9 +671,9 @@ namespace UIRobotCore
                 }
 
 
-                foreach (var hWnd0 in hl0)
+                foreach (var hWndTop in topLevels)
                 {
-                    WindowDescription wd = new WindowDescription(hWnd0, true);
+                    WindowDescription wd = new WindowDescription(hWndTop, true);
                     // Top-level entries always have aaname cleared, so they are matched without
                     // the native window name.
                     wd.aaname = "";
